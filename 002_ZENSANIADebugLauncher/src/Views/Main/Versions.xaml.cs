@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace ZENSANIA.DebugLauncher.Views.Main
+{
+    /// <summary>
+    /// Versions.xaml 的互動邏輯
+    /// </summary>
+    public partial class Versions : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the markup; the version list has no logic here.
+        /// </summary>
+        public Versions()
+        {
+            InitializeComponent();
+        }
+    }
+}
