@@ -5,7 +5,6 @@ using System.Reflection;
 using ZENSANIA.BasicHelpers.Extensions;
 using ZENSANIA.BasicHelpers.Model;
 using ZENSANIA.DataTransfer.Attributes;
-using ZENSANIA.DataTransfer.DTO;
 using ZENSANIA.DataTransfer.DTO.DynamicQuery;
 
 namespace ZENSANIA.BasicHelpers.DynamicQueryHelper
