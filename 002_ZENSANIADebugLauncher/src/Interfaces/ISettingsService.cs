@@ -1,4 +1,3 @@
-using ZENSANIA.DataTransfer.DTO.Common;
 using ZENSANIA.DebugLauncher.Models;
 
 namespace ZENSANIA.DebugLauncher.Interfaces;

@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using ZENSANIA.DebugLauncher.Common;
-using ZENSANIA.DebugLauncher.Common.Helpers;
 
 namespace ZENSANIA.DebugLauncher.Models;
 

@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
-using ZENSANIA.DebugLauncher.Common;
-using ZENSANIA.Enums;
 
 namespace ZENSANIA.DebugLauncher.Models;
 

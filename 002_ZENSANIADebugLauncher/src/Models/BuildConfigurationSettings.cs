@@ -1,6 +1,4 @@
 using System.Runtime.Serialization;
-using ZENSANIA.DebugLauncher.Common;
-using ZENSANIA.DebugLauncher.Common.Helpers;
 
 namespace ZENSANIA.DebugLauncher.Models;
 

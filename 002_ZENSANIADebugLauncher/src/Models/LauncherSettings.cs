@@ -45,6 +45,9 @@ public class LauncherSettings
     [DataMember(Order = 40)]
     public bool CloseLauncherAfterSuccessfulLaunch { get; set; }
 
+    [DataMember(Order = 45)]
+    public AppTheme Theme { get; set; }
+
     [DataMember(Order = 50)]
     public string? DatabaseSelectorSortColumn { get; set; }
 

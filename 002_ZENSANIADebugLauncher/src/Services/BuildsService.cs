@@ -1,5 +1,4 @@
 using ZENSANIA.DataTransfer.DTO.Common;
-using ZENSANIA.DataTransfer.DTO.DebugLauncher;
 using ZENSANIA.DebugLauncher.Helpers;
 using ZENSANIA.DebugLauncher.Interfaces;
 using ZENSANIA.DebugLauncher.Models;

@@ -1,13 +1,10 @@
 using System.Data;
 using System.IO;
 using System.Text.Json;
-using ZENSANIA.BasicHelpers;
-using ZENSANIA.Cryptor;
 using ZENSANIA.DataTransfer.DTO.Common;
 using ZENSANIA.DataTransfer.DTO.Launcher;
 using ZENSANIA.DebugLauncher.Interfaces;
 using ZENSANIA.DebugLauncher.Models;
-using ZENSANIA.FileManagementHelper;
 using ZENSANIA.SerializeHelper;
 using Microsoft.Data.SqlClient;
 using SqlServer = ZENSANIA.DataTransfer.DTO.Launcher.SqlServer;

@@ -1,8 +1,6 @@
 using DryIoc;
 using ZENSANIA.BasicHelpers.Extensions;
 using ZENSANIA.DataTransfer.DTO.Common;
-using ZENSANIA.DataTransfer.DTO.Enum;
-using ZENSANIA.DebugLauncher.Attributes;
 using ZENSANIA.DebugLauncher.Helpers;
 using ZENSANIA.DebugLauncher.Interfaces;
 using ZENSANIA.DebugLauncher.Models;

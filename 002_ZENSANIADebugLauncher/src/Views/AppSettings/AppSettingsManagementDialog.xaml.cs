@@ -150,4 +150,20 @@ public partial class AppSettingsManagementDialog
         // Anything other than Yes keeps the changes.
         return result == MessageBoxResult.Yes;
     }
+
+    /// <summary>
+    /// Walks up from the element to the nearest ancestor of type T; content elements such as a
+    /// Run are left through their logical parent, since they are not part of the visual tree.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T)
+        {
+            current = current is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(current)
+                : LogicalTreeHelper.GetParent(current);
+        }
+
+        return current as T;
+    }
 }

@@ -11,17 +11,17 @@ namespace ZENSANIA.DebugLauncher.Views.Error
         /// Sets the window title and message text; when details are given they also fill the
         /// expander, otherwise the expander is hidden.
         /// </summary>
-        public ErrorDialog(string title, string message, string? details = null)
+        public ErrorDialog(string title, string shortMessage, string? detailedMessage = null)
         {
             InitializeComponent();
             
             Title = title;
-            ErrorMessageTextBlock.Text = message;
+            ErrorMessageTextBlock.Text = shortMessage;
 
             // Null and empty details both collapse the expander, so no empty section is shown.
-            if (!string.IsNullOrEmpty(details))
+            if (!string.IsNullOrEmpty(detailedMessage))
             {
-                ErrorDetailsTextBox.Text = details;
+                ErrorDetailsTextBox.Text = detailedMessage;
                 DetailsExpander.Visibility = Visibility.Visible;
             }
             else
