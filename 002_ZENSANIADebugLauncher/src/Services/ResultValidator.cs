@@ -31,7 +31,7 @@ public static class ResultValidator
         if (result.Successful)
         {
             if (showSuccessMessage)
-                ShowSuccessMessage(successMessage ?? "Operation completed successfully");
+                ShowSuccessMessage(successMessage ?? result.ShortMessage ?? "Operation completed successfully");
             return true;
         }
 
@@ -49,7 +49,7 @@ public static class ResultValidator
         if (result.Successful)
         {
             if (showSuccessMessage)
-                ShowSuccessMessage(successMessage ?? "Operation completed successfully");
+                ShowSuccessMessage(successMessage ?? result.ShortMessage ?? "Operation completed successfully");
             return true;
         }
 
@@ -65,7 +65,7 @@ public static class ResultValidator
         if (operationResult.Successful)
         {
             if (showSuccessMessage)
-                ShowSuccessMessage(successMessage ?? "Operation completed successfully");
+                ShowSuccessMessage(successMessage ?? operationResult.ShortMessage ?? "Operation completed successfully");
             return true;
         }
 

@@ -1283,8 +1283,11 @@ namespace ZENSANIA.DebugLauncher.ViewModels
             // Clear all configurations
             Configurations.Clear();
             Versions.Clear();
-            // Setting this to null also writes null into the persisted application state.
+            // Clearing the selection also writes null into the persisted application state, so the
+            // persisted selection is put back for FilterConfigurations to restore after the loads.
+            var persistedSelection = _applicationStateService.CurrentApplicationState.SelectedBuildConfiguration;
             SelectedConfiguration = null;
+            _applicationStateService.CurrentApplicationState.SelectedBuildConfiguration = persistedSelection;
             SelectedVersion = null;
             FilterConfigurations();
 
