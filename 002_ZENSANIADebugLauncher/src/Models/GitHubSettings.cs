@@ -47,6 +47,13 @@ public class GitHubSettings
     [DataMember(Order = 60)]
     public BuildProduct Product { get; set; }
 
+    /// <summary>
+    /// Address of the GitHub REST API; another address points the client at a GitHub Enterprise
+    /// server or a stand-in.
+    /// </summary>
+    [DataMember(Order = 65)]
+    public string ApiAddress { get; set; } = "https://api.github.com/";
+
     [XmlIgnore]
     [IgnoreDataMember]
     [JsonIgnore]

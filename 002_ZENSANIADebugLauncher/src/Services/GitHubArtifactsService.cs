@@ -348,7 +348,7 @@ namespace ZENSANIA.DebugLauncher.Services
         /// </summary>
         private static GitHubClient CreateClient(GitHubSettings settings)
         {
-            var client = new GitHubClient(new ProductHeaderValue("ZENSANIA.DebugLauncher"));
+            var client = new GitHubClient(new ProductHeaderValue("ZENSANIA.DebugLauncher"), new Uri(settings.ApiAddress));
             if (!string.IsNullOrWhiteSpace(settings.PersonalAccessToken))
             {
                 client.Credentials = new Credentials(settings.PersonalAccessToken);
