@@ -4,8 +4,9 @@ using System.Text;
 namespace ZENSANIA.Cryptor;
 
 /// <summary>
-/// Encrypts secrets for storage in settings files: AES with a key derived from the user and
-/// machine, so the text is only readable where it was written, and stays readable across runs.
+/// Encrypts secrets for storage in settings files: AES with a key hashed from the user and machine
+/// names, so the text stays readable across runs. Those names are not secret, so this keeps the
+/// text from a casual reader only.
 /// </summary>
 public static class Cryptor
 {

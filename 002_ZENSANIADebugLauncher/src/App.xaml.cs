@@ -23,7 +23,7 @@ public partial class App : Application
         var settingsService = _container.Resolve<ISettingsService>();
         await settingsService.LoadSettingsAsync();
         // The view model reads the restored state in its constructor, so it is loaded first.
-        await _container.Resolve<IApplicationStateService>().LoadStateAsync();
+        var stateResult = await _container.Resolve<IApplicationStateService>().LoadStateAsync();
         _container.Resolve<IThemeService>().ApplyTheme(settingsService.Settings.Theme);
 
         var mainWindow = new MainWindow();
@@ -31,6 +31,9 @@ public partial class App : Application
         var viewModel = _container.Resolve<MainWindowViewModel>();
         mainWindow.DataContext = viewModel;
         mainWindow.Show();
+        // Reported once the main window is set, so that closing the error dialog does not end the
+        // launcher; the default state is kept.
+        ResultValidator.Validate(stateResult);
 
         var protocolUrl = e.Args.FirstOrDefault(arg => arg.StartsWith("easdl://", StringComparison.OrdinalIgnoreCase));
         if (protocolUrl != null)

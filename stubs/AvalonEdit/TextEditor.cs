@@ -99,38 +99,30 @@ namespace ICSharpCode.AvalonEdit.Editing
 
 namespace ICSharpCode.AvalonEdit.Highlighting
 {
-    public interface IHighlightingDefinition
-    {
-        string Name { get; }
-    }
+    public interface IHighlightingDefinition;
 
     public interface IHighlightingDefinitionReferenceResolver
     {
         IHighlightingDefinition? GetDefinition(string name);
     }
 
-    /// <summary>Holds the definitions registered by name; none are built in.</summary>
+    /// <summary>No definitions are built in, so no name is found.</summary>
     public class HighlightingManager : IHighlightingDefinitionReferenceResolver
     {
-        private readonly Dictionary<string, IHighlightingDefinition> _definitions = new(StringComparer.OrdinalIgnoreCase);
-
         public static HighlightingManager Instance { get; } = new();
 
-        public IHighlightingDefinition? GetDefinition(string name) => _definitions.GetValueOrDefault(name);
+        public IHighlightingDefinition? GetDefinition(string name) => null;
     }
 
-    internal sealed record HighlightingDefinition(string Name) : IHighlightingDefinition;
+    internal sealed class HighlightingDefinition : IHighlightingDefinition;
 }
 
 namespace ICSharpCode.AvalonEdit.Highlighting.Xshd
 {
     public static class HighlightingLoader
     {
-        /// <summary>Reads an .xshd document and returns a definition carrying its name.</summary>
-        public static IHighlightingDefinition Load(XmlReader reader, IHighlightingDefinitionReferenceResolver resolver)
-        {
-            reader.MoveToContent();
-            return new HighlightingDefinition(reader.GetAttribute("name") ?? string.Empty);
-        }
+        /// <summary>Returns a definition for the .xshd document; its rules are not read, since nothing is drawn.</summary>
+        public static IHighlightingDefinition Load(XmlReader reader, IHighlightingDefinitionReferenceResolver resolver) =>
+            new HighlightingDefinition();
     }
 }

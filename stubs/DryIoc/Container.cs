@@ -1,5 +1,6 @@
 // Stand-in for the DryIoc container: the register and resolve calls the launcher makes, handed on
 // to Microsoft.Extensions.DependencyInjection. Registrations are made before the first resolve.
+// As in DryIoc, the container keeps no transient: disposing it disposes the singletons only.
 using Microsoft.Extensions.DependencyInjection;
 
 namespace DryIoc;
@@ -27,6 +28,7 @@ public interface IContainer : IDisposable
 public class Container : IContainer
 {
     private readonly IServiceCollection _services = new ServiceCollection();
+    private readonly Dictionary<Type, Type> _transients = new();
     private ServiceProvider? _provider;
 
     public Container()
@@ -35,14 +37,28 @@ public class Container : IContainer
     }
 
     /// <summary>Registers the implementation for the service; transient unless a reuse is given.</summary>
-    public void Register<TService, TImplementation>(IReuse? reuse = null) where TImplementation : class, TService where TService : class =>
-        _services.Add(new ServiceDescriptor(typeof(TService), typeof(TImplementation), (reuse ?? Reuse.Transient).Lifetime));
+    public void Register<TService, TImplementation>(IReuse? reuse = null) where TImplementation : class, TService where TService : class
+    {
+        if ((reuse ?? Reuse.Transient).Lifetime == ServiceLifetime.Transient)
+        {
+            _transients[typeof(TService)] = typeof(TImplementation);
+        }
+        else
+        {
+            _services.Add(new ServiceDescriptor(typeof(TService), typeof(TImplementation), ServiceLifetime.Singleton));
+        }
+    }
 
     public void Register<TService>(IReuse? reuse = null) where TService : class => Register<TService, TService>(reuse);
 
     public T Resolve<T>(IfUnresolved ifUnresolved = IfUnresolved.Throw)
     {
         _provider ??= _services.BuildServiceProvider();
+        // Created outside the provider, which would otherwise keep it until the container is disposed.
+        if (_transients.TryGetValue(typeof(T), out var implementation))
+        {
+            return (T)ActivatorUtilities.CreateInstance(_provider, implementation);
+        }
         return ifUnresolved == IfUnresolved.Throw ? _provider.GetRequiredService<T>() : _provider.GetService<T>()!;
     }
 

@@ -52,7 +52,7 @@ internal static class GitHubApi
 
             if (!Directory.Exists(Path.Combine(root, match.Groups[1].Value, match.Groups[2].Value)))
             {
-                WriteJson(response, 404, new { message = "Not Found" });
+                WriteJson(response, 404, new { message = $"Not Found: {match.Groups[1].Value}/{match.Groups[2].Value}" });
                 return;
             }
 

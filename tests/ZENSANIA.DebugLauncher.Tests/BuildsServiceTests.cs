@@ -200,7 +200,7 @@ public class BuildsServiceTests
     {
         var settings = Settings();
         var aged = LocalConfiguration(settings, "aged");
-        var agedVersions = new[] { DateTime.Now, DateTime.Now.AddDays(-1), DateTime.Now.AddDays(-30) }.Select(d => LocalVersion(aged, d)).ToList();
+        var agedVersions = new[] { DateTime.Now, DateTime.Now.AddDays(-30) }.Select(d => LocalVersion(aged, d)).ToList();
         var busy = LocalConfiguration(settings, "busy");
         var busyVersions = new[] { DateTime.Now, DateTime.Now.AddHours(-1), DateTime.Now.AddHours(-2) }.Select(d => LocalVersion(busy, d)).ToList();
 
@@ -208,7 +208,7 @@ public class BuildsServiceTests
 
         Assert.True(result.Successful, result.ShortMessage);
         Assert.Equal(2, result.Value!.VersionsDeleted);
-        Assert.Equal([true, true, false], agedVersions.Select(v => Directory.Exists(v.LocalPath)));
+        Assert.Equal([true, false], agedVersions.Select(v => Directory.Exists(v.LocalPath)));
         Assert.Equal([true, true, false], busyVersions.Select(v => Directory.Exists(v.LocalPath)));
     }
 

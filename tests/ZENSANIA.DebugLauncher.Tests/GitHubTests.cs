@@ -144,6 +144,6 @@ public class GitHubTests(GitHubStandIn gitHub) : IClassFixture<GitHubStandIn>
         var result = await Builds(settings).LoadRemoteBuildsAsync();
 
         Assert.False(result.Successful);
-        Assert.False(string.IsNullOrEmpty(result.ShortMessage));
+        Assert.Equal("Not Found: acme/missing", result.ShortMessage);
     }
 }

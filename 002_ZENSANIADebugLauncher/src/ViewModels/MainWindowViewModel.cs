@@ -756,17 +756,23 @@ namespace ZENSANIA.DebugLauncher.ViewModels
 
             // A previous selection is matched by name, product, category name and repository, with
             // repository compared case-insensitively. When it has been filtered out, the first
-            // visible entry is selected instead. That setter rebuilds Versions and resets
-            // SelectedVersion.
+            // visible entry is selected instead, but only once loading has ended: while loading, it
+            // may still arrive, so it is kept in the persisted state. That setter rebuilds Versions
+            // and resets SelectedVersion.
             if (selectedConfig != null)
             {
-                SelectedConfiguration = FilteredConfigurations.FirstOrDefault(configuration =>
+                var match = FilteredConfigurations.FirstOrDefault(configuration =>
                     configuration.Name == selectedConfig.Name
                     && configuration.Product == selectedConfig.Product
                     && configuration.BuildCategory?.Name == selectedConfig.BuildCategory?.Name
                     && string.Equals(configuration.RepositoryName, selectedConfig.RepositoryName, StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(configuration.RepositoryOwner, selectedConfig.RepositoryOwner, StringComparison.OrdinalIgnoreCase))
-                    ?? FilteredConfigurations.FirstOrDefault();
+                    && string.Equals(configuration.RepositoryOwner, selectedConfig.RepositoryOwner, StringComparison.OrdinalIgnoreCase));
+                if (match == null && IsLoading)
+                {
+                    _applicationStateService.CurrentApplicationState.SelectedBuildConfiguration = selectedConfig;
+                    return;
+                }
+                SelectedConfiguration = match ?? FilteredConfigurations.FirstOrDefault();
             }
         }
 
@@ -1456,7 +1462,8 @@ namespace ZENSANIA.DebugLauncher.ViewModels
         /// <summary>
         /// IsLoading stays true while either loader is still running. Progress is cleared only on
         /// the change from loading to idle, so the first loader to finish does not wipe the other's
-        /// progress.
+        /// progress. That change also filters once more, so a saved selection that never arrived
+        /// falls back to the first entry.
         /// </summary>
         private void UpdateLoadingState()
         {
@@ -1469,6 +1476,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
             {
                 ProgressText = string.Empty;
                 ProgressValue = 0;
+                FilterConfigurations();
             }
         }
 

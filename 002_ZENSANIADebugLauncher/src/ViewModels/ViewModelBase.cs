@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Windows.Input;
 
 namespace ZENSANIA.DebugLauncher.ViewModels;
 
@@ -10,6 +11,8 @@ public abstract class ViewModelBase : INotifyPropertyChanged
     protected virtual void OnPropertyChanged([CallerMemberName] string? propertyName = null)
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        // Commands re-query their Can* conditions, which follow these notifications.
+        CommandManager.InvalidateRequerySuggested();
     }
 
     /// <summary>Sets the field and notifies; false when the value was already equal.</summary>
