@@ -361,13 +361,15 @@ namespace ZENSANIA.BasicHelpers.DynamicQueryHelper
                     if (queryableProperty.HasAttribute<ComputedPropertyAttribute>())
                     {
                         Expression<Func<T, bool>> subPredicate = PredicateBuilderExtension.False<T>();
+                        // Source properties belong to the computed property's parent, as in the sort.
+                        var parentPath = new PropertyPath(queryWhere.Field).Path;
 
                         queryableProperty.GetCustomAttribute<ComputedPropertyAttribute>()?.SourceProperties
                             ?.ForEach(x =>
                             {
                                 subPredicate = subPredicate.Or(Matches<T>(new QueryWhere
                                 {
-                                    Field = x,
+                                    Field = string.IsNullOrWhiteSpace(parentPath) ? x : $"{parentPath}.{x}",
                                     Condition = queryWhere.Condition,
                                     Operator = queryWhere.Operator,
                                     IgnoreCase = queryWhere.IgnoreCase,

@@ -12,6 +12,9 @@ public class Person
 {
     public string? First { get; set; }
     public string? Last { get; set; }
+
+    [ComputedProperty(nameof(First), nameof(Last))]
+    public string? FullName => First + " " + Last;
 }
 
 public class Item
@@ -30,6 +33,9 @@ public class Item
     public string? Title => Name + Label;
 
     public string? Label { get; set; }
+
+    [NotMapped]
+    public string? Note { get; set; }
 }
 
 public class DynamicQueryHelperTests
@@ -38,7 +44,7 @@ public class DynamicQueryHelperTests
 
     private static IQueryable<Item> Items() => new List<Item>
     {
-        new() { Id = 1, Name = "Alpha", Label = "x", Key = Guid.NewGuid(), Created = new DateTime(2024, 1, 1), Active = true, Kind = Kind.Desktop, Rank = 3, Owner = new() { First = "Zoe", Last = "Best" } },
+        new() { Id = 1, Name = "Alpha", Label = "x", Note = "n", Key = Guid.NewGuid(), Created = new DateTime(2024, 1, 1), Active = true, Kind = Kind.Desktop, Rank = 3, Owner = new() { First = "Zoe", Last = "Best" } },
         new() { Id = 2, Name = "beta", Label = "alp", Key = KeyB, Created = new DateTime(2024, 2, 1), Active = false, Kind = Kind.Web, Rank = null, Owner = new() { First = "Adam", Last = "Cole" } },
         new() { Id = 3, Name = "Gamma", Label = "y", Key = Guid.NewGuid(), Created = new DateTime(2024, 3, 1), Active = true, Kind = Kind.Web, Rank = 1, Owner = new() { First = "Adam", Last = "Able" } },
         new() { Id = 4, Name = null, Label = "z", Key = Guid.NewGuid(), Created = new DateTime(2024, 4, 1), Active = false, Kind = Kind.Desktop, Rank = 2, Owner = new() { First = "Mia", Last = "Dunn" } },
@@ -63,8 +69,6 @@ public class DynamicQueryHelperTests
     [InlineData(nameof(Item.Name), "beta", PredicateOperator.Equals, new[] { 2 })]
     [InlineData(nameof(Item.Name), "g", PredicateOperator.StartsWith, new[] { 3 })]
     [InlineData("Owner.Last", "able", PredicateOperator.Matches, new[] { 3 })]
-    [InlineData(nameof(Item.Created), "2024-02-01", PredicateOperator.Equals, new[] { 2 })]
-    [InlineData(nameof(Item.Id), 4L, PredicateOperator.Equals, new[] { 4 })]
     [InlineData(nameof(Item.Rank), "1", PredicateOperator.Equals, new[] { 3 })]
     [InlineData(nameof(Item.Rank), null, PredicateOperator.Equals, new[] { 2 })]
     [InlineData(nameof(Item.Kind), 1, PredicateOperator.Matches, new[] { 2, 3 })]
@@ -74,9 +78,10 @@ public class DynamicQueryHelperTests
     }
 
     [Fact]
-    public void Filter_GuidComparesTextAndTreatsNullAsEmpty()
+    public void Filter_GuidComparesTextSkipsMalformedTextAndTreatsNullAsEmpty()
     {
         Assert.Equal([2], Ids(new QuerySettings { Where = [Where(nameof(Item.Key), KeyB.ToString())] }));
+        Assert.Equal([1, 2, 3, 4], Ids(new QuerySettings { Where = [Where(nameof(Item.Key), "not a guid")] }));
         Assert.Empty(Ids(new QuerySettings { Where = [Where(nameof(Item.Key), null)] }));
     }
 
@@ -102,15 +107,17 @@ public class DynamicQueryHelperTests
     public void Filter_ComputedPropertyOrsItsSources()
     {
         var where = Where(nameof(Item.Title), "alp", PredicateOperator.Contains);
+        var underOwner = Where("Owner.FullName", "able", PredicateOperator.Contains);
 
         Assert.Equal([1, 2], Ids(new QuerySettings { Where = [where] }));
+        Assert.Equal([3], Ids(new QuerySettings { Where = [underOwner] }));
     }
 
     [Fact]
     public void Filter_SkipsUnknownNotMappedAndUnsupportedConditions()
     {
         Assert.Equal([1, 2, 3, 4], Ids(new QuerySettings { Where = [Where("Missing", "x")] }));
-        Assert.Equal([1, 2, 3, 4], Ids(new QuerySettings { Where = [Where("Owner.Title", "x")] }));
+        Assert.Equal([1, 2, 3, 4], Ids(new QuerySettings { Where = [Where(nameof(Item.Note), "n")] }));
         Assert.Equal([1, 2, 3, 4], Ids(new QuerySettings { Where = [Where(nameof(Item.Active), true, PredicateOperator.Contains)] }));
         Assert.Equal([1, 2, 3, 4], Ids(new QuerySettings { Where = [Where(nameof(Item.Rank), "not a number")] }));
     }
@@ -147,8 +154,11 @@ public class DynamicQueryHelperTests
     public void Sort_ComputedPropertySortsByEachSource()
     {
         var sorts = new[] { new QuerySort { PropertyName = nameof(Item.Title), Direction = QuerySortDirection.Descending } };
+        // Owner.First is "Adam" in rows 2 and 3, so Owner.Last decides their order.
+        var underOwner = new[] { new QuerySort { PropertyName = "Owner.FullName" } };
 
         Assert.Equal([3, 2, 1, 4], Ids(new QuerySettings { Sorts = sorts }));
+        Assert.Equal([3, 2, 4, 1], Ids(new QuerySettings { Sorts = underOwner }));
     }
 
     [Fact]

@@ -1,24 +1,25 @@
 using System.Reflection;
 using ZENSANIA.BasicHelpers.Extensions;
 
-namespace ZENSANIA.BasicHelpers.Model;
-
-/// <summary>A dotted property path such as "Owner.FullName".</summary>
-public class PropertyPath
+namespace ZENSANIA.BasicHelpers.Model
 {
-    public PropertyPath(string propertyPath)
+    /// <summary>A dotted property path such as "Owner.FullName".</summary>
+    public class PropertyPath
     {
-        CompletePath = propertyPath;
-        var lastDot = propertyPath.LastIndexOf('.');
-        Path = lastDot < 0 ? string.Empty : propertyPath[..lastDot];
+        public PropertyPath(string propertyPath)
+        {
+            CompletePath = propertyPath;
+            var lastDot = propertyPath.LastIndexOf('.');
+            Path = lastDot < 0 ? string.Empty : propertyPath[..lastDot];
+        }
+
+        /// <summary>The parent part, without the last property ("Owner"); empty for a top-level name.</summary>
+        public string Path { get; }
+
+        /// <summary>The whole path.</summary>
+        public string CompletePath { get; }
+
+        /// <summary>The last property of the path on T, or null when the path does not resolve.</summary>
+        public PropertyInfo? GetPropertyInfo<T>() => typeof(T).GetNestedProperty(CompletePath);
     }
-
-    /// <summary>The parent part, without the last property ("Owner"); empty for a top-level name.</summary>
-    public string Path { get; }
-
-    /// <summary>The whole path.</summary>
-    public string CompletePath { get; }
-
-    /// <summary>The last property of the path on T, or null when the path does not resolve.</summary>
-    public PropertyInfo? GetPropertyInfo<T>() => typeof(T).GetNestedProperty(CompletePath);
 }
