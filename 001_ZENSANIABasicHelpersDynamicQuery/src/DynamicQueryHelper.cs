@@ -90,14 +90,16 @@ namespace ZENSANIA.BasicHelpers.DynamicQueryHelper
         {
             // With no search entries the queryable is returned as is. Once any entry is present,
             // the starting predicate is False and terms are ORed onto it. A search whose fields
-            // are all skipped (unknown, non-string, not mapped or "CP_") therefore still filters
-            // with a predicate that is always false and yields no rows.
+            // are all skipped (unknown, non-string, not mapped or "CP_" without a hook) therefore
+            // still filters with a predicate that is always false and yields no rows. When the
+            // custom hook handled fields and no term was ORed, the hook's result stands alone.
             if (querySettings?.Search?.Any() != true)
             {
                 return queryable;
             }
 
             var predicateOr = PredicateBuilderExtension.False<T>();
+            bool hasTerms = false, hasCustomSearch = false;
 
             foreach (var search in querySettings.Search)
             {
@@ -115,6 +117,7 @@ namespace ZENSANIA.BasicHelpers.DynamicQueryHelper
                             // The custom hook filters the queryable directly, so its result is
                             // ANDed with the OR of the other fields rather than joining that OR.
                             queryable = customActions.Search(queryable, search, field.Replace("CP_", string.Empty));
+                            hasCustomSearch = true;
                         }
                         continue;
                     }
@@ -142,10 +145,14 @@ namespace ZENSANIA.BasicHelpers.DynamicQueryHelper
                     // case-insensitively, so a fallback match relies on StringContains resolving
                     // the name itself.
                     predicateOr = predicateOr.Or(DynamicOperations.StringContains<T>(field, search.Key, search.IgnoreCase));
+                    hasTerms = true;
                 }
             }
 
-            queryable = queryable.Where(predicateOr);
+            if (hasTerms || !hasCustomSearch)
+            {
+                queryable = queryable.Where(predicateOr);
+            }
             return queryable;
         }
 

@@ -235,6 +235,8 @@ public class DynamicQueryHelperTests
 
         Assert.Equal(["where:Region", "search:Tag", "sort:Score:True"], seen);
         Assert.Equal([3, 2], ids);
+        var customSearchOnly = new QuerySettings { Search = [new QuerySearch { Fields = ["CP_Tag"], Key = "a" }] };
+        Assert.Equal([1, 2, 3], Items().ApplyQuerySettings(customSearchOnly, out _, hooks).Select(x => x.Id));
     }
 
     [Fact]
