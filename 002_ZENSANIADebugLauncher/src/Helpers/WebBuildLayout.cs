@@ -54,9 +54,10 @@ public static class WebBuildLayout
             }
 
             // Mirrors the host's environment lookup so the same appsettings.<env>.json is read
-            // that the started app would read.
-            string environment = Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT")
-                ?? Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")
+            // that the started app would read; the web host gives the ASP.NET Core variable
+            // precedence.
+            string environment = Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")
+                ?? Environment.GetEnvironmentVariable("DOTNET_ENVIRONMENT")
                 ?? "Production";
             // Files added later override earlier ones, so appsettings.local.json wins over the
             // environment file.

@@ -21,12 +21,12 @@ public interface IDatabaseConnectionService
     /// <summary>
     /// Checks whether the database of a connection is reachable.
     /// </summary>
-    Task<Result<bool>> CheckConnectionAccessibilityAsync(DataTransfer.DTO.Launcher.ConnectionFavourite connection);
+    Task<Result<bool>> CheckConnectionAccessibilityAsync(DataTransfer.DTO.Launcher.ConnectionFavourite connection, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Loads information about the database of a connection.
     /// </summary>
-    Task<Result<LeegooInformation>> GetLeegooInformationAsync(DataTransfer.DTO.Launcher.ConnectionFavourite connection);
+    Task<Result<LeegooInformation>> GetLeegooInformationAsync(DataTransfer.DTO.Launcher.ConnectionFavourite connection, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Starts the existing LB executable with the supplied database identifiers.

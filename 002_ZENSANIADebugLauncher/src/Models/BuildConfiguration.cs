@@ -144,7 +144,16 @@ public class BuildConfiguration : INotifyPropertyChanged
     public string? Path
     {
         get => _path;
-        set => SetField(ref _path, value);
+        set
+        {
+            if (!SetField(ref _path, value))
+            {
+                return;
+            }
+
+            OnPropertyChanged(nameof(HasGitHubPullRequestLink));
+            OnPropertyChanged(nameof(GitHubPullRequestNumber));
+        }
     }
 
     [DataMember(Order = 50)]

@@ -991,11 +991,14 @@ namespace ZENSANIA.DebugLauncher.Services
                                                              artifactContentsPath,
                                                              "*",
                                                              SearchOption.AllDirectories)
-                                                         .Count(directory =>
-                                                             string.Equals(Path.GetFileName(directory), "API",
+                                                         .Select(Path.GetFileName)
+                                                         .Where(name =>
+                                                             string.Equals(name, "API",
                                                                  StringComparison.OrdinalIgnoreCase) ||
-                                                             string.Equals(Path.GetFileName(directory), "BlazorServer",
-                                                                 StringComparison.OrdinalIgnoreCase)) >= 2;
+                                                             string.Equals(name, "BlazorServer",
+                                                                 StringComparison.OrdinalIgnoreCase))
+                                                         .Distinct(StringComparer.OrdinalIgnoreCase)
+                                                         .Count() >= 2;
 
                     // Otherwise a zip inside the artifact is preferred. Only when none is found is
                     // the extracted content copied directly.

@@ -28,7 +28,7 @@ public class DatabaseConnectionService : IDatabaseConnectionService
     /// </summary>
     /// <param name="connection">The database connection to use</param>
     /// <returns>Result containing LB Information (versions), or an empty result if connection/query fails</returns>
-    public async Task<Result<LeegooInformation>> GetLeegooInformationAsync(ConnectionFavourite connection)
+    public async Task<Result<LeegooInformation>> GetLeegooInformationAsync(ConnectionFavourite connection, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -41,7 +41,7 @@ public class DatabaseConnectionService : IDatabaseConnectionService
             #region Connect to database and fetch LEEGOO information
 
             await using var sqlConnection = new SqlConnection(connectionString);
-            await sqlConnection.OpenAsync();
+            await sqlConnection.OpenAsync(cancellationToken);
 
             // Query SYS_LOG for the latest AppVersion entry based on REC_DATE and CHG_DATE
             await using var command = new SqlCommand(
@@ -56,9 +56,9 @@ ORDER BY [REC_DATE] DESC, [CHG_DATE] DESC;",
 
             command.Parameters.Add(new SqlParameter("@Event", SqlDbType.NVarChar, 50) { Value = "AppVersion" });
 
-            await using var reader = await command.ExecuteReaderAsync();
+            await using var reader = await command.ExecuteReaderAsync(cancellationToken);
 
-            if (!await reader.ReadAsync())
+            if (!await reader.ReadAsync(cancellationToken))
             {
                 return new Ok<LeegooInformation?>(null);
             }
@@ -87,7 +87,7 @@ ORDER BY [REC_DATE] DESC, [CHG_DATE] DESC;",
     /// </summary>
     /// <param name="connection">The database connection configuration</param>
     /// <returns>Result indicating whether connection is accessible</returns>
-    public async Task<Result<bool>> CheckConnectionAccessibilityAsync(ConnectionFavourite connection)
+    public async Task<Result<bool>> CheckConnectionAccessibilityAsync(ConnectionFavourite connection, CancellationToken cancellationToken = default)
     {
         try
         {
@@ -100,7 +100,7 @@ ORDER BY [REC_DATE] DESC, [CHG_DATE] DESC;",
             #region Test database connection
 
             await using var sqlConnection = new SqlConnection(connectionString);
-            await sqlConnection.OpenAsync();
+            await sqlConnection.OpenAsync(cancellationToken);
 
             return new Ok<bool>(true);
 
@@ -195,7 +195,7 @@ ORDER BY [REC_DATE] DESC, [CHG_DATE] DESC;",
                 Arguments = "/CryptedStartParameters:" + CreateParameterAsCryptedBase64(connection.SqlServer, connection.Database),
             };
 
-            System.Diagnostics.Process.Start(processInfo);
+            System.Diagnostics.Process.Start(processInfo)?.Dispose();
 
             #endregion
 

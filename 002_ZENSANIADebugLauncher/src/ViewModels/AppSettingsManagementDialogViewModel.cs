@@ -125,7 +125,8 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                 OnPropertyChanged(nameof(EditorTitle));
                 OnPropertyChanged(nameof(HasSelectedProfile));
                 // Fire-and-forget load; the JSON arrives after the setter returns, and a fast
-                // reselection can start a second load that finishes in either order.
+                // reselection can start a second load that finishes in either order. Only the
+                // load of the profile still selected is applied.
                 _ = LoadSelectedProfileAsync();
             }
         }
@@ -275,7 +276,11 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                 return;
             }
 
-            var loadResult = await _appSettingsLocalService.LoadProfileJsonAsync(SelectedProfile.Name);
+            var profile = SelectedProfile;
+            var loadResult = await _appSettingsLocalService.LoadProfileJsonAsync(profile.Name);
+            if (!ReferenceEquals(profile, SelectedProfile))
+                return;
+
             if (!ResultValidator.Validate(loadResult))
             {
                 SetJsonContentWithoutDirtyTracking(DefaultJsonContent);

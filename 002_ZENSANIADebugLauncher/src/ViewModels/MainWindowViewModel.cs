@@ -569,7 +569,11 @@ namespace ZENSANIA.DebugLauncher.ViewModels
         /// </summary>
         private async Task CopyRemoteBuildToLocal()
         {
-            if (SelectedVersion == null || SelectedConfiguration == null || SelectedVersion.IsLocal)
+            // The selection is taken once, because the user may select another entry while the
+            // copy runs.
+            var selectedVersion = SelectedVersion;
+            var selectedConfiguration = SelectedConfiguration;
+            if (selectedVersion == null || selectedConfiguration == null || selectedVersion.IsLocal)
             {
                 return;
             }
@@ -587,9 +591,9 @@ namespace ZENSANIA.DebugLauncher.ViewModels
 
                 // The copy is done on the instance held by the configuration, not on the displayed
                 // entry. After success both get IsLocal set, since they may be different objects.
-                var selectedBuildVersion = SelectedConfiguration.BuildVersions
+                var selectedBuildVersion = selectedConfiguration.BuildVersions
                     .ToList()
-                    .FirstOrDefault(v => IsSameBuildVersion(v, SelectedVersion));
+                    .FirstOrDefault(v => IsSameBuildVersion(v, selectedVersion));
 
                 if (selectedBuildVersion == null)
                 {
@@ -605,7 +609,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
 
                 Result result = await _buildsService.CopyRemoteBuildToLocalAsync(
                     selectedBuildVersion,
-                    SelectedConfiguration,
+                    selectedConfiguration,
                     (progress, message) =>
                     {
                         Application.Current.Dispatcher.Invoke(() =>
@@ -623,7 +627,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
 
                         // Update the version's IsLocal property
                         selectedBuildVersion.IsLocal = true;
-                        SelectedVersion.IsLocal = true;
+                        selectedVersion.IsLocal = true;
 
                         // Refresh the filtered view
                         FilterConfigurations();
@@ -667,16 +671,18 @@ namespace ZENSANIA.DebugLauncher.ViewModels
         /// </summary>
         private async Task DeleteLocalVersionAsync()
         {
-            if (SelectedVersion == null || SelectedConfiguration == null || !SelectedVersion.IsLocal)
+            var selectedVersion = SelectedVersion;
+            var selectedConfiguration = SelectedConfiguration;
+            if (selectedVersion == null || selectedConfiguration == null || !selectedVersion.IsLocal)
             {
                 return;
             }
 
             try
             {
-                var selectedBuildVersion = SelectedConfiguration.BuildVersions
+                var selectedBuildVersion = selectedConfiguration.BuildVersions
                     .ToList()
-                    .FirstOrDefault(v => IsSameBuildVersion(v, SelectedVersion));
+                    .FirstOrDefault(v => IsSameBuildVersion(v, selectedVersion));
 
                 if (selectedBuildVersion == null)
                 {
@@ -687,7 +693,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                     return;
                 }
 
-                Result result = await _buildsService.DeleteLocalVersionAsync(selectedBuildVersion, SelectedConfiguration);
+                Result result = await _buildsService.DeleteLocalVersionAsync(selectedBuildVersion, selectedConfiguration);
 
                 Application.Current.Dispatcher.Invoke(() =>
                 {
@@ -697,10 +703,10 @@ namespace ZENSANIA.DebugLauncher.ViewModels
 
                         // Update the version's IsLocal property
                         selectedBuildVersion.IsLocal = false;
-                        SelectedVersion.IsLocal = false;
+                        selectedVersion.IsLocal = false;
 
                         // Check if configuration has any local versions left
-                        SelectedConfiguration.IsLocal = SelectedConfiguration.BuildVersions.ToList().Any(v => v.IsLocal);
+                        selectedConfiguration.IsLocal = selectedConfiguration.BuildVersions.ToList().Any(v => v.IsLocal);
 
                         // Refresh the filtered view
                         FilterConfigurations();
@@ -829,13 +835,14 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                     // match. If the local one has no repository name, any repository matches.
                     // Otherwise owner and name must both match, case-insensitively. In the
                     // condition, && binds tighter than ||, so both repository checks form one
-                    // alternative.
-                    var existing = Configurations.FirstOrDefault(configuration =>
+                    // alternative. The lookup runs on the UI thread, where the remote loader adds
+                    // to the same collections.
+                    var existing = Application.Current.Dispatcher.Invoke(() => Configurations.FirstOrDefault(configuration =>
                         configuration.Name == localConfiguration.Name
                         && configuration.Product == localConfiguration.Product
                         && (string.IsNullOrWhiteSpace(localConfiguration.RepositoryName)
                             || string.Equals(configuration.RepositoryName, localConfiguration.RepositoryName, StringComparison.OrdinalIgnoreCase)
-                            && string.Equals(configuration.RepositoryOwner, localConfiguration.RepositoryOwner, StringComparison.OrdinalIgnoreCase)));
+                            && string.Equals(configuration.RepositoryOwner, localConfiguration.RepositoryOwner, StringComparison.OrdinalIgnoreCase))));
 
                     if (existing != null)
                     {
@@ -846,7 +853,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                         // the dispatcher adds items to another collection.
                         foreach (var buildVersion in localConfiguration.BuildVersions.ToList())
                         {
-                            if (!existing.BuildVersions.Any(x => IsSameBuildVersion(x, buildVersion)))
+                            if (!Application.Current.Dispatcher.Invoke(() => existing.BuildVersions.Any(x => IsSameBuildVersion(x, buildVersion))))
                             {
                                 Application.Current.Dispatcher.Invoke(() =>
                                 {
@@ -938,11 +945,11 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                     // The match is the mirror of the local loader. Here the existing
                     // configuration's empty repository name accepts any remote repository, so
                     // remote builds can attach to plain network-share configurations.
-                    var existing = Configurations.FirstOrDefault(configuration => configuration.Name == remoteVersion.Name
+                    var existing = Application.Current.Dispatcher.Invoke(() => Configurations.FirstOrDefault(configuration => configuration.Name == remoteVersion.Name
                         && configuration.Product == remoteVersion.Product
                         && (string.IsNullOrWhiteSpace(configuration.RepositoryName)
                             || string.Equals(configuration.RepositoryName, remoteVersion.GitHubRepository?.RepositoryName, StringComparison.OrdinalIgnoreCase)
-                            && string.Equals(configuration.RepositoryOwner, remoteVersion.GitHubRepository?.RepositoryOwner, StringComparison.OrdinalIgnoreCase)));
+                            && string.Equals(configuration.RepositoryOwner, remoteVersion.GitHubRepository?.RepositoryOwner, StringComparison.OrdinalIgnoreCase))));
                     var newVersion = new BuildVersion
                     {
                         BuildInfo = remoteVersion.BuildInfo,
@@ -972,7 +979,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                         // A remote build that already exists, for example as a local copy, is
                         // skipped, and it does not advance processedBuilds. The percentage can
                         // then end below 100 until the final reset.
-                        if (existing.BuildVersions.Any(x => IsSameBuildVersion(x, newVersion)))
+                        if (Application.Current.Dispatcher.Invoke(() => existing.BuildVersions.Any(x => IsSameBuildVersion(x, newVersion))))
                         {
                             continue;
                         }

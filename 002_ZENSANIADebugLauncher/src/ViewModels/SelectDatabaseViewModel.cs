@@ -19,6 +19,10 @@ namespace ZENSANIA.DebugLauncher.ViewModels;
 public class SelectDatabaseViewModel : ViewModelBase, IDisposable
 {
     private int _checkProgress;
+    /// <summary>
+    /// Counts the accessibility check runs, so that only the newest one drives the indicator.
+    /// </summary>
+    private int _checkRun;
     private bool _isCheckingConnections;
 
     private bool _isLoading;
@@ -28,6 +32,11 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
     private readonly IApplicationStateService _applicationStateService;
 
     private readonly CancellationTokenSource _cancellationTokenSource;
+
+    /// <summary>
+    /// Taken once, because the source's Token can no longer be read after Dispose.
+    /// </summary>
+    private readonly CancellationToken _cancellationToken;
 
     private readonly IDatabaseConnectionService _databaseConnectionService;
 
@@ -170,6 +179,7 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
         _settingsService = settingsService ?? throw new ArgumentNullException(nameof(settingsService));
 
         _cancellationTokenSource = new CancellationTokenSource();
+        _cancellationToken = _cancellationTokenSource.Token;
 
         DatabaseConnections = new ObservableCollection<LiveConnectionFavourite>();
         FilteredDatabaseConnections = CollectionViewSource.GetDefaultView(DatabaseConnections);
@@ -182,7 +192,7 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
         LoadConnectionsCommand = new AsyncRelayCommand(LoadConnectionsAsync);
 
         // Start loading connections in background
-        _ = Task.Run(async () => await LoadConnectionsAsync());
+        _ = Task.Run(async () => await LoadConnectionsAsync(), _cancellationToken);
     }
 
     /// <summary>
@@ -240,8 +250,10 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
         if (DatabaseConnections.Count == 0) return;
 
         // Show loading indicator
+        var run = 0;
         Application.Current.Dispatcher.Invoke(() =>
         {
+            run = ++_checkRun;
             IsCheckingConnections = true;
             CheckProgress = 0;
         });
@@ -260,7 +272,7 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
                 Application.Current.Dispatcher.Invoke(() => { connection.IsChecking = true; });
 
                 // Check SQL Server accessibility without showing dialogs (for background check)
-                var accessibilityResult = await _databaseConnectionService.CheckConnectionAccessibilityAsync(connection);
+                var accessibilityResult = await _databaseConnectionService.CheckConnectionAccessibilityAsync(connection, _cancellationToken);
 
                 // A failed result and a successful result whose Value is false both count as not
                 // accessible.
@@ -270,7 +282,7 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
                 Result<LeegooInformation?> leegooInformationResult;
                 if (isAccessible)
                 {
-                    leegooInformationResult = await _databaseConnectionService.GetLeegooInformationAsync(connection);
+                    leegooInformationResult = await _databaseConnectionService.GetLeegooInformationAsync(connection, _cancellationToken);
                 }
                 else
                 {
@@ -311,14 +323,20 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
                     var progress = Interlocked.Increment(ref completed);
                     // The counter is incremented inside the dispatcher callback, so all increments
                     // run on the UI thread in sequence. Example: with 3 connections the progress
-                    // goes 33, 66, 100, and integer division rounds each step down.
-                    CheckProgress = progress * 100 / connections.Count;
+                    // goes 33, 66, 100, and integer division rounds each step down. A newer run
+                    // owns the indicator, so an older one only finishes its own rows.
+                    if (run == _checkRun)
+                        CheckProgress = progress * 100 / connections.Count;
                 });
             }
         }));
 
         // Hide loading indicator
-        Application.Current.Dispatcher.Invoke(() => { IsCheckingConnections = false; });
+        Application.Current.Dispatcher.Invoke(() =>
+        {
+            if (run == _checkRun)
+                IsCheckingConnections = false;
+        });
     }
 
     private static LiveConnectionFavourite CopyToLiveConnection(ConnectionFavourite source)
@@ -397,7 +415,7 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
                     ApplySavedSortOrder();
 
                     // Start silent accessibility checks in background
-                    _ = Task.Run(async () => await CheckConnectionsAccessibilityAsync());
+                    _ = Task.Run(async () => await CheckConnectionsAccessibilityAsync(), _cancellationToken);
                 }
                 else
                 {
