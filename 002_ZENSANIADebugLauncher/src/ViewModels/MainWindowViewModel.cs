@@ -853,13 +853,13 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                         // the dispatcher adds items to another collection.
                         foreach (var buildVersion in localConfiguration.BuildVersions.ToList())
                         {
-                            if (!Application.Current.Dispatcher.Invoke(() => existing.BuildVersions.Any(x => IsSameBuildVersion(x, buildVersion))))
+                            Application.Current.Dispatcher.Invoke(() =>
                             {
-                                Application.Current.Dispatcher.Invoke(() =>
+                                if (!existing.BuildVersions.Any(x => IsSameBuildVersion(x, buildVersion)))
                                 {
                                     existing.BuildVersions.Add(buildVersion);
-                                });
-                            }
+                                }
+                            });
                         }
                     }
                     else
