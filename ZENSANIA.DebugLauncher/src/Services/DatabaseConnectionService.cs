@@ -66,13 +66,13 @@ ORDER BY [REC_DATE] DESC, [CHG_DATE] DESC;",
             var clientVersion = reader.IsDBNull(0) ? null : reader.GetString(0);
             var requiredVersion = reader.IsDBNull(1) ? null : reader.GetString(1);
 
-            var informations = new LeegooInformation
+            var leegooInformation = new LeegooInformation
             {
                 LastConnectedClientVersion = clientVersion,
                 MinimalRequiredClientVersion = requiredVersion,
             };
 
-            return new Ok<LeegooInformation?>(informations);
+            return new Ok<LeegooInformation?>(leegooInformation);
 
             #endregion
         }
@@ -326,10 +326,10 @@ ORDER BY [REC_DATE] DESC, [CHG_DATE] DESC;",
 
         // Serialize and encrypt
         // Convert the dictionary to a single fat string
-        string s = string.Join("|", dictionary.Select(d => $"{d.Key}+{d.Value}"));
+        string startParameters = string.Join("|", dictionary.Select(d => $"{d.Key}+{d.Value}"));
 
         // Then convert to a byte array
-        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(s);
+        byte[] bytes = System.Text.Encoding.UTF8.GetBytes(startParameters);
 
         // Shared key expected by the launched application
         byte[] key = [

@@ -29,7 +29,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
 
 		#endregion
 
-		#region Public Mambers
+		#region Public Members
 
 		public event EventHandler<CleanupDialogResult> DialogClosed;
 

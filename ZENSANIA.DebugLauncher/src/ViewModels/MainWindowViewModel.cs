@@ -532,15 +532,15 @@ namespace ZENSANIA.DebugLauncher.ViewModels
             // repository name when the configuration has one. It falls back to the main GitHub
             // settings. The configuration's own owner and name take precedence in the URL, so the
             // fallback only fills values that are missing.
-            var backgroundRepository = new[] { _settingsService.Settings.GitHubSettings }
+            var fallbackRepository = new[] { _settingsService.Settings.GitHubSettings }
                 .Concat(_settingsService.Settings.AdditionalGitHubRepositories)
                 .FirstOrDefault(repository => repository.Product == configuration.Product
                     && (string.IsNullOrWhiteSpace(configuration.RepositoryName)
                         || repository.RepositoryName == configuration.RepositoryName))
                 ?? _settingsService.Settings.GitHubSettings;
 
-            if (string.IsNullOrWhiteSpace(backgroundRepository.RepositoryOwner)
-                || string.IsNullOrWhiteSpace(backgroundRepository.RepositoryName))
+            if (string.IsNullOrWhiteSpace(fallbackRepository.RepositoryOwner)
+                || string.IsNullOrWhiteSpace(fallbackRepository.RepositoryName))
             {
                 ResultValidator.Validate(new Error("GitHub repository settings are incomplete."));
                 return;
@@ -548,7 +548,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
 
             try
             {
-                string url = $"https://github.com/{configuration.RepositoryOwner ?? backgroundRepository.RepositoryOwner}/{configuration.RepositoryName ?? backgroundRepository.RepositoryName}/pull/{pullRequestNumber}";
+                string url = $"https://github.com/{configuration.RepositoryOwner ?? fallbackRepository.RepositoryOwner}/{configuration.RepositoryName ?? fallbackRepository.RepositoryName}/pull/{pullRequestNumber}";
                 var processStartInfo = new ProcessStartInfo
                 {
                     FileName = url,
@@ -1332,18 +1332,18 @@ namespace ZENSANIA.DebugLauncher.ViewModels
             }
 
             // Show confirmation dialog
-            var result = new Wpf.Ui.Controls.MessageBox
+            var confirmDialog = new Wpf.Ui.Controls.MessageBox
             {
                 Title = "Confirm Delete",
                 Content = $"Are you sure you want to delete the local build version '{SelectedVersion.BuildInfo?.Version}' from {SelectedVersion.BuildInfo?.Created:yyyy-MM-dd}?\n\nThis action cannot be undone."
             };
 
-            result.PrimaryButtonText = "Delete";
-            result.PrimaryButtonAppearance = Wpf.Ui.Controls.ControlAppearance.Danger;
-            result.CloseButtonText = "Cancel";
-            result.IsSecondaryButtonEnabled = false;
+            confirmDialog.PrimaryButtonText = "Delete";
+            confirmDialog.PrimaryButtonAppearance = Wpf.Ui.Controls.ControlAppearance.Danger;
+            confirmDialog.CloseButtonText = "Cancel";
+            confirmDialog.IsSecondaryButtonEnabled = false;
 
-            if (await result.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
+            if (await confirmDialog.ShowDialogAsync() != Wpf.Ui.Controls.MessageBoxResult.Primary)
             {
                 return;
             }

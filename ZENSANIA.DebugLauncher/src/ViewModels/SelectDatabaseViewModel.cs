@@ -405,7 +405,7 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
                     var mappedConnections = connectionsResult.Value.Select(CopyToLiveConnection).ToList();
                     // Items are added one by one, and each Add raises its own change notification
                     // on the collection view.
-                    foreach (var conn in mappedConnections.ToList())
+                    foreach (var conn in mappedConnections)
                         DatabaseConnections.Add(conn);
 
                     // Restore selected connection from app state
@@ -564,8 +564,7 @@ public class SelectDatabaseViewModel : ViewModelBase, IDisposable
             if (IsSelectionOnly)
             {
                 // Bypass StartLBApplicationAsync entirely: return the chosen connection to the caller.
-                var dialogClosedHandler = DialogClosed;
-                dialogClosedHandler?.Invoke(this, SelectDatabaseDialogResult.Ok);
+                DialogClosed?.Invoke(this, SelectDatabaseDialogResult.Ok);
                 return;
             }
 

@@ -170,10 +170,10 @@ namespace ZENSANIA.DebugLauncher.ViewModels
             if (!ResultValidator.Validate(profilesResult, false, null))
                 return;
 
-            var profileNames = profilesResult.Value
+            var profiles = profilesResult.Value
                 .Where(profile => profile.Type == requestedType)
                 .ToList();
-            if (profileNames.Count == 0)
+            if (profiles.Count == 0)
             {
                 // An empty list is reported as an error rather than opening a selection dialog
                 // with nothing in it.
@@ -181,7 +181,7 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                 return;
             }
 
-            var dialogViewModel = new CopyAppSettingsProfileDialogViewModel(profileNames, ShowProductBadges);
+            var dialogViewModel = new CopyAppSettingsProfileDialogViewModel(profiles, ShowProductBadges);
             var dialog = new CopyAppSettingsProfileDialog(dialogViewModel)
             {
                 Owner = Application.Current.MainWindow
