@@ -31,9 +31,9 @@ namespace ZENSANIA.BasicHelpers.DynamicQueryHelper
         /// </summary>
         public class CustomQueryEvents<T>
         {
-            public Func<IQueryable<T>, QuerySearch, string, System.Linq.IQueryable<T>> Search { get; set; }
-            public Func<IQueryable<T>, QuerySort, bool, System.Linq.IQueryable<T>>      Sort   { get; set; }
-            public Func<IQueryable<T>, QueryWhere, System.Linq.IQueryable<T>>           Where  { get; set; }
+            public Func<IQueryable<T>, QuerySearch, string, IQueryable<T>> Search { get; set; }
+            public Func<IQueryable<T>, QuerySort, bool, IQueryable<T>>      Sort   { get; set; }
+            public Func<IQueryable<T>, QueryWhere, IQueryable<T>>           Where  { get; set; }
         }
 
         /// <summary>

@@ -1767,7 +1767,7 @@ namespace ZENSANIA.DebugLauncher.Services
             return new DataTransferDto.BuildInfo
             {
                 Created = artifactVersion.CreatedAt,
-                Files = new List<ZENSANIA.DataTransfer.DTO.Releaser.FileInfo>(),
+                Files = new List<ModelFileInfo>(),
                 Name = artifactVersion.ArtifactName,
                 NugetPackageVersions = new List<DataTransferDto.NugetPackageVersion>(),
                 ReleaserConfiguration = artifactVersion.HeadBranch ?? artifactVersion.ArtifactName,
@@ -1789,7 +1789,7 @@ namespace ZENSANIA.DebugLauncher.Services
             return new DataTransferDto.BuildInfo
             {
                 Created = releaseAssetVersion.CreatedAt,
-                Files = new List<ZENSANIA.DataTransfer.DTO.Releaser.FileInfo>(),
+                Files = new List<ModelFileInfo>(),
                 Name = releaseAssetVersion.AssetName,
                 NugetPackageVersions = new List<DataTransferDto.NugetPackageVersion>(),
                 ReleaserConfiguration = releaseAssetVersion.ReleaseTagName ?? friendlyName,
@@ -2127,7 +2127,7 @@ namespace ZENSANIA.DebugLauncher.Services
                         return new Ok<List<RemoteVersion>>(remoteVersions);
                     });
 
-                    var timeoutTask = Task.Delay(System.TimeSpan.FromSeconds(timeoutSeconds));
+                    var timeoutTask = Task.Delay(TimeSpan.FromSeconds(timeoutSeconds));
 
                     // WhenAny only stops waiting. A load that times out is not cancelled and keeps
                     // running in the background while the next attempt starts.

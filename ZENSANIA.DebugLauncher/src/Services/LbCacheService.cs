@@ -17,34 +17,34 @@ public class LbCacheService : ILbCacheService
     private const string LeegooBuilderCacheDirectoryName = "LeegooBuilder.LAC";
     private const string LeegooBuilderClientGuiShellProcessName = "ZENSANIA.LeegooBuilder.Client.GUI.Shell";
 
-    public ZENSANIA.DataTransfer.DTO.Common.Result<string> GetLeegooBuilderCachePath()
+    public Result<string> GetLeegooBuilderCachePath()
     {
         try
         {
             // Resolves to the current user's roaming application data folder, e.g.
             // "...\AppData\Roaming\LB.Net\LeegooBuilder.LAC".
-            var rootFolderPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            var rootFolderPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             var cachePath = Path.Combine(rootFolderPath, LbNetDirectoryName, LeegooBuilderCacheDirectoryName);
 
-            return new ZENSANIA.DataTransfer.DTO.Common.Ok<string>(cachePath);
+            return new Ok<string>(cachePath);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            return new ZENSANIA.DataTransfer.DTO.Common.Error<string>(ex);
+            return new Error<string>(ex);
         }
     }
 
-    public ZENSANIA.DataTransfer.DTO.Common.Result<bool> IsLeegooBuilderClientGuiShellRunning()
+    public Result<bool> IsLeegooBuilderClientGuiShellRunning()
     {
         try
         {
             // Matches by process name without extension; an empty array means not running.
             var processes = Process.GetProcessesByName(LeegooBuilderClientGuiShellProcessName);
-            return new ZENSANIA.DataTransfer.DTO.Common.Ok<bool>(processes is not null && processes.Length > 0);
+            return new Ok<bool>(processes is not null && processes.Length > 0);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            return new ZENSANIA.DataTransfer.DTO.Common.Error<bool>(ex);
+            return new Error<bool>(ex);
         }
     }
 
@@ -83,7 +83,7 @@ public class LbCacheService : ILbCacheService
 
             return new Ok($"Deleted cache folder: {cachePath}");
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             return new Error(ex);
         }

@@ -1381,14 +1381,14 @@ namespace ZENSANIA.DebugLauncher.ViewModels
                 var launcherPath = launcherExePathResult.Value;
 
                 // Start the launcher process
-                var processStartInfo = new System.Diagnostics.ProcessStartInfo
+                var processStartInfo = new ProcessStartInfo
                 {
                     FileName = launcherPath,
                     UseShellExecute = true,
-                    WorkingDirectory = System.IO.Path.GetDirectoryName(launcherPath)
+                    WorkingDirectory = Path.GetDirectoryName(launcherPath)
                 };
 
-                System.Diagnostics.Process.Start(processStartInfo);
+                Process.Start(processStartInfo);
 
                 ResultValidator.Validate(new Ok(), true, "LB Launcher started for version " + SelectedVersion?.BuildInfo?.Version);
                 if (_settingsService.Settings.CloseLauncherAfterSuccessfulLaunch)
