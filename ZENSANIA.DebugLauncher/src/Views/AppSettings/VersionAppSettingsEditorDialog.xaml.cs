@@ -6,14 +6,14 @@ using ZENSANIA.DebugLauncher.ViewModels;
 namespace ZENSANIA.DebugLauncher.Views.AppSettings;
 
 /// <summary>
-/// 指定版本应用程序设置编辑器弹窗
+/// Dialog that edits the appsettings.local.json of one version
 /// </summary>
 public partial class VersionAppSettingsEditorDialog
 {
     private VersionAppSettingsEditorDialogViewModel? _viewModel;
 
     /// <summary>
-    /// 初始化指定版本应用程序设置编辑器弹窗的新实例
+    /// Initializes a new instance of the version appsettings editor dialog
     /// </summary>
     [SuppressMessage("Maintainability", "CA1508:避免声明无法访问的代码", Justification = "Suppress CA warning for Design Constructor")]
     public VersionAppSettingsEditorDialog()
@@ -22,7 +22,7 @@ public partial class VersionAppSettingsEditorDialog
     }
 
     /// <summary>
-    /// 初始化指定版本应用程序设置编辑器弹窗的新实例
+    /// Initializes a new instance of the version appsettings editor dialog
     /// </summary>
     public VersionAppSettingsEditorDialog(VersionAppSettingsEditorDialogViewModel viewModel) : this()
     {
@@ -44,7 +44,7 @@ public partial class VersionAppSettingsEditorDialog
     }
 
     /// <summary>
-    /// 设置视图模型
+    /// Sets the view model
     /// </summary>
     public void SetViewModel(VersionAppSettingsEditorDialogViewModel viewModel)
     {

@@ -3,7 +3,7 @@ using System.Windows;
 namespace ZENSANIA.DebugLauncher.Views.Error
 {
     /// <summary>
-    /// 錯誤對話框
+    /// Error dialog
     /// </summary>
     public partial class ErrorDialog : Wpf.Ui.Controls.FluentWindow
     {

@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace ZENSANIA.DebugLauncher.Views.Main
 {
     /// <summary>
-    /// Versions.xaml 的互動邏輯
+    /// Interaction logic for Versions.xaml
     /// </summary>
     public partial class Versions : UserControl
     {
